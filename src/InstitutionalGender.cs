@@ -1,0 +1,7 @@
+namespace SOLMEVIO.AuthBroker.Core.Profiles;
+
+public enum InstitutionalGender
+{
+    Male,
+    Female
+}
