@@ -36,7 +36,9 @@ public static partial class SolmevioHtmlDecoder
                     Encoding.GetEncoding(charset).CodePage,
                     EncoderFallback.ExceptionFallback,
                     DecoderFallback.ExceptionFallback);
-                return encoding.GetString(bytes);
+                // A byte-order mark that matches the encoding is not part of the text.
+                var preamble = encoding.Preamble;
+                return encoding.GetString(bytes.StartsWith(preamble) ? bytes[preamble.Length..] : bytes);
             }
             catch (DecoderFallbackException)
             {

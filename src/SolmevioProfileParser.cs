@@ -477,17 +477,18 @@ public static class SolmevioProfileParser
             var text = NormalizeText(
                 selectHtml[(optionContentStart + 1)..optionEnd]);
             var value = ExtractAttributeValue(openingTag, "value");
-            // Options whose text starts with "Seleccione" count as placeholders. They are left out
-            // only of the single-option fallback below.
-            if (text is not null &&
-                !text.StartsWith("Seleccione", StringComparison.OrdinalIgnoreCase))
+            // Options whose text starts with "Seleccione" count as placeholders. Like options with
+            // no text, they are never returned, even when marked selected.
+            var isPlaceholder = text is not null &&
+                text.StartsWith("Seleccione", StringComparison.OrdinalIgnoreCase);
+            if (text is not null && !isPlaceholder)
             {
                 visibleOptions.Add(text);
             }
 
-            // The first option in document order that is marked selected, or whose value equals a
-            // value attribute on the select tag, wins whatever its text.
-            if (text is not null &&
+            // The first other option in document order that is marked selected, or whose value
+            // equals a value attribute on the select tag, wins.
+            if (text is not null && !isPlaceholder &&
                 (HasAttribute(openingTag, "selected") ||
                  (selectedValue is not null && string.Equals(
                      value,
@@ -500,8 +501,8 @@ public static class SolmevioProfileParser
             cursor = optionEnd + "</option".Length;
         }
 
-        // With no marked option, the only non-placeholder option is used. Zero or several
-        // candidates give null.
+        // With no marked option but a placeholder, the only non-placeholder option is used. Zero or
+        // several candidates give null.
         return visibleOptions is [var onlyOption]
             ? onlyOption
             : null;

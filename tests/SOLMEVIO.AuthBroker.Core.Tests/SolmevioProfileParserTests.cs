@@ -216,5 +216,8 @@ public class SolmevioProfileParserTests
         var profile = SolmevioProfileParser.ParseAdministrativeLocation(html);
 
         Assert.Equal(new InstitutionalProfile(City: "Zapopan", State: "Jalisco"), profile);
+        Assert.Null(SolmevioProfileParser.ParseAdministrativeLocation(Select(Form + "ddlEstado",
+            "<option value=\"0\" selected>Seleccione un estado</option><option value=\"14\">JALISCO</option>" +
+            "<option value=\"18\">NAYARIT</option>")));
     }
 }
