@@ -160,12 +160,12 @@ public static class SolmevioProfileParser
         var street = NormalizeTitle(
             ExtractInputValue(html, AdministrativeStreetId),
             512);
-        var externalNumber = NormalizeAddressUnit(
+        var exteriorNumber = NormalizeAddressUnit(
             ExtractInputValue(html, AdministrativeExteriorNumberId));
-        var internalNumber = NormalizeAddressUnit(
+        var interiorNumber = NormalizeAddressUnit(
             ExtractInputValue(html, AdministrativeInteriorNumberId));
         var streetLine = BuildAdministrativeStreetLine(
-            street, externalNumber, internalNumber);
+            street, exteriorNumber, interiorNumber);
         // Each place name prefers the selection's own name, then the catalogue lookup, then the
         // option shown on the page. Whitespace-only candidates are skipped.
         var neighborhood = NormalizeTitle(
@@ -1122,12 +1122,12 @@ public static class SolmevioProfileParser
         string? exteriorNumber,
         string? interiorNumber)
     {
-        var number = JoinNonEmpty(" ", street, exteriorNumber);
-        return number is null
+        var streetAndNumber = JoinNonEmpty(" ", street, exteriorNumber);
+        return streetAndNumber is null
             ? null
             : interiorNumber is null
-                ? number
-                : number + ", Int. " + interiorNumber;
+                ? streetAndNumber
+                : streetAndNumber + ", Int. " + interiorNumber;
     }
 
     private static string? NormalizeAddressUnit(string? value)
